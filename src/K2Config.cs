@@ -198,7 +198,7 @@ namespace K2Config
 
             if (String.IsNullOrWhiteSpace(m_CustomCompaniesFolder))
             {
-                m_CustomCompaniesFolder = AppDomain.CurrentDomain.BaseDirectory.Replace("\\Standard\\Applications\\ResKit2C\\K2_Server\\K2_ServerWS\\", "\\Custom\\").Replace("\\Standard\\Applications\\ResKit2C\\K2_Server\\Files\\Others\\", "\\Custom\\");
+                m_CustomCompaniesFolder = (AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar) + "\\").Replace(Path.DirectorySeparatorChar, '\\').Replace("\\Standard\\Applications\\ResKit2C\\K2_Server\\K2_ServerWS\\", "\\Custom\\").Replace("\\Standard\\Applications\\ResKit2C\\K2_Server\\Files\\Others\\", "\\Custom\\").Replace('\\', Path.DirectorySeparatorChar);
             }
 
 
@@ -214,7 +214,7 @@ namespace K2Config
             }
             foreach (string file in XmlDBFiles)
             {
-                if (file.IndexOf("\\Custom\\Companies\\AllCompanies\\Applications\\ResKit2C\\K2_Server\\Settings\\AllUsers\\Configuration.xml") > 0)
+                if (file.Replace(Path.DirectorySeparatorChar, '\\').IndexOf("\\Custom\\Companies\\AllCompanies\\Applications\\ResKit2C\\K2_Server\\Settings\\AllUsers\\Configuration.xml") > 0)
                 {
                     XmlDocument xmlDBResKit2C = new XmlDocument();
                     xmlDBResKit2C.Load(file);
@@ -287,7 +287,7 @@ namespace K2Config
                         }
                     }
                 }
-                else if (file.IndexOf("\\Applications\\ResKit2C\\K2_Server\\Settings\\AllUsers\\Configuration.xml") > 0)
+                else if (file.Replace(Path.DirectorySeparatorChar, '\\').IndexOf("\\Applications\\ResKit2C\\K2_Server\\Settings\\AllUsers\\Configuration.xml") > 0)
                 {
                     XmlDocument xmlConfiguration = new XmlDocument();
                     xmlConfiguration.Load(file);
@@ -561,10 +561,10 @@ namespace K2Config
                     }
                     else
                     {
-                        string sResKitFolder = ConfigurationFile.Substring(0, ConfigurationFile.IndexOf("\\Custom\\")) + "\\Standard\\Applications\\";
+                        string sResKitFolder = ConfigurationFile.Substring(0, ConfigurationFile.Replace(Path.DirectorySeparatorChar, '\\').IndexOf("\\Custom\\")) + "\\Standard\\Applications\\";
                         foreach (string app in new string[] { "ResKit2C", "UPie", "Express", "QnR" })
                         {
-                            string sModulesFolder = sResKitFolder + app + "\\Solutions\\Modules";
+                            string sModulesFolder = (sResKitFolder + app + "\\Solutions\\Modules").Replace('\\', Path.DirectorySeparatorChar);
                             if (Directory.Exists(sModulesFolder))
                             {
                                 foreach (string s in Directory.EnumerateFiles(sModulesFolder, "*.xml"))
@@ -952,7 +952,7 @@ namespace K2Config
         {
             if (String.IsNullOrWhiteSpace(m_AppDataFolder))
             {
-                m_AppDataFolder = AppDomain.CurrentDomain.BaseDirectory.Replace("\\Applications\\ResKit2C\\K2_Server\\K2_ServerWS\\", "\\Taskbuilder\\WebFramework\\LoginManager\\App_Data\\").Replace("\\Applications\\ResKit2C\\K2_Server\\Files\\Others\\", "\\Taskbuilder\\WebFramework\\LoginManager\\App_Data\\"); ;
+                m_AppDataFolder = (AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar) + "\\").Replace(Path.DirectorySeparatorChar, '\\').Replace("\\Applications\\ResKit2C\\K2_Server\\K2_ServerWS\\", "\\Taskbuilder\\WebFramework\\LoginManager\\App_Data\\").Replace("\\Applications\\ResKit2C\\K2_Server\\Files\\Others\\", "\\Taskbuilder\\WebFramework\\LoginManager\\App_Data\\").Replace('\\', Path.DirectorySeparatorChar); ;
             }
         }
 
