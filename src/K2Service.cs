@@ -157,14 +157,7 @@ namespace K2Service
 
         private void Report(string Text, EventLogEntryType Type, int Event)
         {
-            try
-            {
-                EventLog.WriteEntry(LogSource, Text, Type, Event);
-            }
-            catch (Exception)
-            {
-                // nowhere else to log
-            }
+            EventLog.WriteEntry(LogSource, Text, Type, Event);
         }
 
         public void ReportInformation(string Text, int Event, bool bOnlyVerbose)

@@ -24,6 +24,7 @@ namespace K2Config.Tests
 
         public void Dispose()
         {
+            Directory.Delete(m_Events, true);
             Directory.Delete(Path.Combine(m_Root, "Custom"), true);
             Directory.Delete(Path.Combine(m_Root, "Standard", "Taskbuilder"), true);
             if (Directory.Exists(Path.Combine(m_Root, "Standard", "Applications", "UPie")))

@@ -28,6 +28,7 @@ namespace K2Config.Tests
         public void Dispose()
         {
             m_Stub.Kill();
+            Directory.Delete(m_Events, true);
         }
 
         [Fact]

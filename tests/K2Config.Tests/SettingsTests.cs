@@ -27,6 +27,7 @@ namespace K2Config.Tests
             Manager.GetLocalSettings(out Host, out Instance, out LocalTimeout, out LocalAsync, out CheckOther, Empty);
             Manager.GetRemoteSettings(out RemoteTimeout, out RemoteAsync, Empty);
             Assert.Equal(new object[] { "localhost", "", 5, true, 5, 5, true }, new object[] { Host, Instance, LocalTimeout, LocalAsync, CheckOther, RemoteTimeout, RemoteAsync });
+            Directory.Delete(Folder, true);
         }
     }
 }
