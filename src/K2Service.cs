@@ -93,7 +93,6 @@ namespace K2Service
         public void StartServiceTimer(bool bFirst)
         {
             StopServiceTimer(false);
-            m_bServiceStopped = false;
 
             string Setting = bFirst ? FirstTimerSetting : (IsRecovering ? RecoverTimerSetting : NormalTimerSetting);
             string Default = bFirst ? FirstTimerDefault : (IsRecovering ? RecoverTimerDefault : NormalTimerDefault);
