@@ -144,11 +144,11 @@ namespace K2Service
             finally
             {
                 m_bOnServiceTick = false;
-            }
 
-            if (!m_bServiceStopped)
-            {
-                StartServiceTimer(false);
+                if (!m_bServiceStopped)
+                {
+                    StartServiceTimer(false);
+                }
             }
         }
 
