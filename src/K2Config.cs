@@ -428,7 +428,6 @@ namespace K2Config
                     xmlHost.Attributes["Value"] != null && !String.IsNullOrWhiteSpace(xmlHost.Attributes["Value"].Value) &&
                     xmlCompany.Attributes["Value"] != null && !String.IsNullOrWhiteSpace(xmlCompany.Attributes["Value"].Value))
                 {
-                    DateTime Expiry = expiry;
                     string ActivityCode = xmlCode.Attributes["Value"].Value;
                     string HostID = xmlHost.Attributes["Value"].Value;
                     string M4GOhost = string.Empty;
@@ -483,7 +482,7 @@ namespace K2Config
 
                     XmlAttribute xmlAttrExpiry = xmlConfiguration.CreateAttribute("expiry");
                     xmlConfiguration.DocumentElement.Attributes.Append(xmlAttrExpiry);
-                    xmlAttrExpiry.Value = Expiry.ToString("s", DateTimeFormatInfo.InvariantInfo);
+                    xmlAttrExpiry.Value = expiry.ToString("s", DateTimeFormatInfo.InvariantInfo);
 
                     // ADD USER
 
@@ -952,7 +951,7 @@ namespace K2Config
         {
             if (String.IsNullOrWhiteSpace(m_AppDataFolder))
             {
-                m_AppDataFolder = (AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar) + "\\").Replace(Path.DirectorySeparatorChar, '\\').Replace("\\Applications\\ResKit2C\\K2_Server\\K2_ServerWS\\", "\\Taskbuilder\\WebFramework\\LoginManager\\App_Data\\").Replace("\\Applications\\ResKit2C\\K2_Server\\Files\\Others\\", "\\Taskbuilder\\WebFramework\\LoginManager\\App_Data\\").Replace('\\', Path.DirectorySeparatorChar); ;
+                m_AppDataFolder = (AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar) + "\\").Replace(Path.DirectorySeparatorChar, '\\').Replace("\\Applications\\ResKit2C\\K2_Server\\K2_ServerWS\\", "\\Taskbuilder\\WebFramework\\LoginManager\\App_Data\\").Replace("\\Applications\\ResKit2C\\K2_Server\\Files\\Others\\", "\\Taskbuilder\\WebFramework\\LoginManager\\App_Data\\").Replace('\\', Path.DirectorySeparatorChar);
             }
         }
 
@@ -1495,10 +1494,8 @@ namespace K2Config
 
             try
             {
-                String Arg1 = System.Web.HttpUtility.UrlEncode(Token);
-                String Arg2 = System.Web.HttpUtility.UrlEncode(Request);
 #pragma warning disable CA2234 // Pass system uri objects instead of strings
-                HttpResponseMessage response = await client.PostAsync("api/RemoteConfig/verifyconfiguration?Token=" + Arg1 + "&Service=" + System.Web.HttpUtility.UrlEncode(Service), new StringContent(@"""" + Arg2 + @"""", Encoding.UTF8, "application/json")).ConfigureAwait(false);
+                HttpResponseMessage response = await client.PostAsync("api/RemoteConfig/verifyconfiguration?Token=" + System.Web.HttpUtility.UrlEncode(Token) + "&Service=" + System.Web.HttpUtility.UrlEncode(Service), new StringContent(@"""" + System.Web.HttpUtility.UrlEncode(Request) + @"""", Encoding.UTF8, "application/json")).ConfigureAwait(false);
 #pragma warning restore CA2234 // Pass system uri objects instead of strings
                 if (response.IsSuccessStatusCode)
                 {
@@ -1540,7 +1537,7 @@ namespace K2Config
             }
 
             basicHttpBinding.SendTimeout = new TimeSpan(iHours, iMinutes, 00);
-            basicHttpBinding.MaxReceivedMessageSize = 2147483647;
+            basicHttpBinding.MaxReceivedMessageSize = Int32.MaxValue;
             basicHttpBinding.BypassProxyOnLocal = true;
 
             try
