@@ -173,16 +173,16 @@ namespace K2Config
 
         void AddModules (ref OrderedDictionary Modules, XmlDocument XmlProd)
         {
-            foreach (XmlNode xmlProd in XmlProd.DocumentElement.SelectNodes("Configuration/Product/SalesModule"))
+            foreach (XmlNode xmlSalesModule in XmlProd.DocumentElement.SelectNodes("Configuration/Product/SalesModule"))
             {
-                if (xmlProd.Attributes != null && xmlProd.Attributes["name"] != null && !String.IsNullOrWhiteSpace(xmlProd.Attributes["name"].Value))
+                if (xmlSalesModule.Attributes != null && xmlSalesModule.Attributes["name"] != null && !String.IsNullOrWhiteSpace(xmlSalesModule.Attributes["name"].Value))
                 {
-                    foreach (XmlNode xmlSerial in xmlProd.SelectNodes("Serial"))
+                    foreach (XmlNode xmlSerial in xmlSalesModule.SelectNodes("Serial"))
                     {
                         if (!String.IsNullOrWhiteSpace(xmlSerial.InnerText))
                         {
 #pragma warning disable CA1305 // Specify IFormatProvider
-                            Modules.Add(xmlSerial.InnerText, xmlProd.Attributes["name"].Value);
+                            Modules.Add(xmlSerial.InnerText, xmlSalesModule.Attributes["name"].Value);
 #pragma warning restore CA1305 // Specify IFormatProvider
                         }
                     }
@@ -1078,16 +1078,16 @@ namespace K2Config
                     bool bRetry = false;
                     try
                     {
-                        DateTime dt2 = File.GetLastWriteTime(Path.Combine(m_AppDataFolder, "UserInfo.config"));
-                        if (m_LocalConfigTime == null || dt2 > m_LocalConfigTime)
+                        DateTime dtUserInfo = File.GetLastWriteTime(Path.Combine(m_AppDataFolder, "UserInfo.config"));
+                        if (m_LocalConfigTime == null || dtUserInfo > m_LocalConfigTime)
                         {
                             bRetry = true;
                         }
-                        m_LocalConfigTime = dt2;
+                        m_LocalConfigTime = dtUserInfo;
                     }
-                    catch (Exception ex2)
+                    catch (Exception ex)
                     {
-                        ReportException(ex2, 792);
+                        ReportException(ex, 792);
                     }
                     if (bRetry)
                     {
@@ -1708,16 +1708,16 @@ namespace K2Config
             {
                 try
                 {
-                    System.Threading.Tasks.Task<K2Config.RemoteConfig.VerifyConfigurationResponse> tokenTask = client.VerifyConfigurationAsync(Request, Token);
-                    tokenTask.ConfigureAwait(false);
-                    tokenTask.Wait();
-                    if (tokenTask.IsCompleted)
+                    System.Threading.Tasks.Task<K2Config.RemoteConfig.VerifyConfigurationResponse> verifyTask = client.VerifyConfigurationAsync(Request, Token);
+                    verifyTask.ConfigureAwait(false);
+                    verifyTask.Wait();
+                    if (verifyTask.IsCompleted)
                     {
-                        return tokenTask.Result.Body.VerifyConfigurationResult;
+                        return verifyTask.Result.Body.VerifyConfigurationResult;
                     }
                     else
                     {
-                        ReportTaskNotCompleted(tokenTask, "SOAPAsync_VerifyConfiguration", 795);
+                        ReportTaskNotCompleted(verifyTask, "SOAPAsync_VerifyConfiguration", 795);
                     }
                 }
                 catch (System.ServiceModel.FaultException Fault)
