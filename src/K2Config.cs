@@ -181,9 +181,7 @@ namespace K2Config
                     {
                         if (!String.IsNullOrWhiteSpace(xmlSerial.InnerText))
                         {
-#pragma warning disable CA1305 // Specify IFormatProvider
                             Modules.Add(xmlSerial.InnerText, xmlSalesModule.Attributes["name"].Value);
-#pragma warning restore CA1305 // Specify IFormatProvider
                         }
                     }
                 }
@@ -476,9 +474,7 @@ namespace K2Config
 
                     XmlAttribute xmlAttrId = xmlConfiguration.CreateAttribute("ID");
                     xmlConfiguration.DocumentElement.Attributes.Append(xmlAttrId);
-#pragma warning disable CA1307 // Specify StringComparison
                     xmlAttrId.Value = ActivityCode;
-#pragma warning restore CA1307 // Specify StringComparison
 
                     XmlAttribute xmlAttrExpiry = xmlConfiguration.CreateAttribute("expiry");
                     xmlConfiguration.DocumentElement.Attributes.Append(xmlAttrExpiry);
@@ -547,15 +543,11 @@ namespace K2Config
 
                             XmlAttribute xmlAttrName = xmlConfiguration.CreateAttribute("name");
                             xmlModule.Attributes.Append(xmlAttrName);
-#pragma warning disable CA1307 // Specify StringComparison
                             xmlAttrName.Value = SalesModules[sales].ToString();
-#pragma warning restore CA1307 // Specify StringComparison
 
                             XmlAttribute xmlAttrSerial = xmlConfiguration.CreateAttribute("serial");
                             xmlModule.Attributes.Append(xmlAttrSerial);
-#pragma warning disable CA1307 // Specify StringComparison
                             xmlAttrSerial.Value = sales;
-#pragma warning restore CA1307 // Specify StringComparison
                         }
                     }
                     else
@@ -681,9 +673,7 @@ namespace K2Config
 
                     XmlAttribute xmlAttrFiscalCode = xmlConfiguration.CreateAttribute("fiscalcode");
                     xmlDB.Attributes.Append(xmlAttrFiscalCode);
-#pragma warning disable CA1307 // Specify StringComparison
                     xmlAttrFiscalCode.Value = fiscalcode;
-#pragma warning restore CA1307 // Specify StringComparison
 
                     return xmlConfiguration;
                 }
